@@ -1,0 +1,21 @@
+using System.Text.Json.Serialization;
+
+namespace PelvoVo.Models.Car
+{
+    #region Base Response Model
+
+    public class CarData
+    {
+        /// <summary>
+        /// Entries may be null; defaults to empty when the JSON omits "data".
+        /// </summary>
+        [JsonPropertyName("data")]
+        public List<string?> Data { get; set; } = new();
+
+        [JsonPropertyName("error")]
+        public string Error { get; set; } = string.Empty;
+    }
+
+    #endregion
+
+}

@@ -1,0 +1,6 @@
+namespace PelvoVo.Services;
+
+public class CarService
+{
+    
+}
