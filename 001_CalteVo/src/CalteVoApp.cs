@@ -18,8 +18,7 @@ public class CalteVoApp(
     Paths paths,
     LogHelper logger,
     AdbService adbService,
-    ApkService apkService,
-    UpdaterService updaterService,
+    AppService updaterService,
     CarService carService,
     MasterAccountService masterAccountService,
     FirmwareFilterService firmwareFilterService,
@@ -33,11 +32,8 @@ public class CalteVoApp(
     Hardware hardware,
     Payment payment,
     Certificate certificate,
-    CertService certService,
     Firmware firmware,
     HeadunitService headunitService,
-    AppCatalog appCatalog,
-    UniTChinaMenu uniTChinaMenu,
     HybridFirmwareService hybridFirmwareService,
     RedisVectorService redisVectorService,
     SessionDataService sessionData
@@ -46,7 +42,7 @@ public class CalteVoApp(
     private Paths _paths = paths;
     private LogHelper _logger = logger;
     private AdbService _adbService = adbService;
-    private UpdaterService _updaterService = updaterService;
+    private AppService _updaterService = updaterService;
     private CarService _carService = carService;
     private MasterAccountService _masterAccountService = masterAccountService;
     private FirmwareFilterService _firmwareFilterService = firmwareFilterService;
@@ -62,7 +58,6 @@ public class CalteVoApp(
     private Hardware _hardware = hardware;
     private Payment _payment = payment;
     private Certificate _certificate = certificate;
-    private CertService _certService = certService;
     private Firmware _firmware = firmware;
     private HeadunitService _headunitService = headunitService;
     private HybridFirmwareService _hybridFirmwareService = hybridFirmwareService;
@@ -89,6 +84,7 @@ public class CalteVoApp(
             _updaterService.CheckUpdates();
             _updaterService.ShowEula();
             AnsiConsole.Clear();
+            ConsoleHelper.ContextWindow("CalteVo v." + _updaterService.AppVersion, ConsoleColor.DarkGreen, ConsoleColor.Green);
 
             await Ui.StatusAsync(Phase("Миграция токенов"), async ctx =>
             {
@@ -140,7 +136,7 @@ public class CalteVoApp(
                     Paths.HuId = headunitUid;
                     _sessionData.SetHeadunitUid(headunitUid);
 
-                    _carData = await _carService.CarIdentifyAsync();
+                    _carData = await _car.CarIdentifyAsync();
                     if (_carData != null)
                     {
                         _sessionData.SetCarData(_carData);
@@ -187,7 +183,7 @@ public class CalteVoApp(
             if (_userData.Master == 1)
             {
                 await HandleMasterCredentials();
-                await _master.MasterAccessCheck(_carData);
+                await _master.MasterAccessCheck(_carData.HeadunitUid);
             }
 
             await Ui.StatusAsync(Phase("Проверка доступа"), async ctx =>
@@ -215,7 +211,7 @@ public class CalteVoApp(
                 if (!(_firmwareFilterService?.ResolveInstallMode(_carData.Firmware) == "unsigned") || isHybrid)
                 {
                     ctx.Status(Phase("Подготовка сертификата"));
-                    await Silence(() => _certService.PrepareCertificate(_carData));
+                    await Silence(() => _certificate.PrepareCertificate(_carData));
                 }
 
                 ctx.Status(Phase("Загрузка цен и баланса"));
@@ -315,7 +311,7 @@ public class CalteVoApp(
             _payment.SetToken(token);
             _master.SetToken(token);
             _masterMenu.SetData(_userData);
-            _masterMenu.BaseMenu();
+            _masterMenu.BaseMenu(token);
         }
         catch (Exception e)
         {

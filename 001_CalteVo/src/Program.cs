@@ -3,6 +3,7 @@ using PelvoVo.Models;
 using PelvoVo.Services;
 using PelvoVo.Helpers.Menus;
 using PelvoVo.Cars;
+using CalteVo.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Spectre.Console;
 using System.CommandLine;
@@ -87,16 +88,13 @@ namespace CalteVo
             services.AddSingleton<Paths>();
             services.AddSingleton<LogHelper>();
             services.AddSingleton<AdbService>();
-            services.AddSingleton<UpdaterService>();
-            services.AddSingleton<ManifestUpdateService>();
-            services.AddSingleton<LegalService>();
+            services.AddSingleton<AppService>();
             services.AddSingleton<CarService>();
             services.AddSingleton<HeadunitService>();
+            services.AddSingleton<NetworkService>();
             services.AddSingleton<RedisVectorService>();
-            services.AddSingleton<ApkService>();
-            services.AddSingleton<CertService>();
             services.AddSingleton<HybridFirmwareService>();
-            services.AddSingleton<AuthMenu>();
+            services.AddSingleton<Menu>();
             services.AddSingleton(TimeProvider.System);
             services.AddSingleton<ISessionDataSource, ApiSessionDataSource>();
             services.AddSingleton<SessionDataService>();
@@ -117,36 +115,17 @@ namespace CalteVo
             services.AddSingleton<FirmwareFilterService>();
             services.AddSingleton<MasterAccountService>();
             services.AddSingleton<Firmware>();
-            services.AddSingleton<ResearchService>();
 
             // Menus
             services.AddTransient<GeneralMenu>();
             services.AddTransient<Cs35Menu>();
-            services.AddTransient<Cs35MaxMenu>();
-            services.AddTransient<Cs75Menu>();
-            services.AddTransient<Cs75S311Menu>();
-            services.AddTransient<Cs75S311OldMenu>();
-            services.AddTransient<Cs75S311ChinaMenu>();
             services.AddTransient<UnisMenu>();
-            services.AddTransient<Cs95Menu>();
-            services.AddTransient<UniTChinaMenu>();
-            services.AddTransient<UnitMenu>();
-            services.AddTransient<UnikMenu>();
-            services.AddTransient<UnivMenu>();
-            services.AddTransient<LamoreMenu>();
             services.AddTransient<MasterMenu>();
-            services.AddTransient<AppCatalog>();
-            services.AddTransient<Model2026Menu>();
 
             // Vehicles
-            services.AddTransient<BaseCar>();
-            services.AddTransient<Cs35>();
-            services.AddTransient<Cs35Max>();
-            services.AddTransient<Cs75>();
-            services.AddTransient<Cs75S311China>();
-            services.AddTransient<UniS>();
-            services.AddTransient<Cs95>();
-            services.AddTransient<UniT>();
+            services.AddTransient<EllanoBaseCar>();
+            services.AddTransient<EllanoCS35>();
+            services.AddTransient<EllanoUnis>();
 
             services.AddSingleton<CalteVoApp>();
         }

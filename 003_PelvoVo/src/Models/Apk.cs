@@ -29,6 +29,33 @@ public class Apk : BaseModel
         _apiClient.Url += "/apk";
     }
 
+    /// <summary>Ссылка на скачивание мода.</summary>
+    public record ModData(string Url);
+
+    /// <summary>
+    /// Платный мод: сервер проверяет доступ ГУ и отдает ссылку на скачивание. Отказ сервера
+    /// показывается пользователю, тогда возвращается null.
+    /// </summary>
+    public async Task<string?> GetModUrl(string name, string folder, string headunitUid)
+    {
+        var response = await _apiClient.SendRequestAsync<ModData>("/getMod", HttpMethod.Post,
+            new Dictionary<string, string>
+            {
+                { "name", name },
+                { "folder", folder },
+                { "headunit_uid", headunitUid },
+            }, null, CancellationToken.None, Token);
+        if (response is ModData mod)
+            return mod.Url;
+
+        var errorDict = response as Dictionary<string, object>;
+        ConsoleHelper.Error(errorDict != null && errorDict.TryGetValue("message", out var message)
+            ? message.ToString()
+            : "Сервер недоступен", ConsoleColor.Red);
+        ConsoleHelper.ContinueOnAnyKey();
+        return null;
+    }
+
     /// <summary>
     /// Returns the job on success. Error dictionaries, null and unexpected types are logged, and
     /// null is returned.

@@ -25,6 +25,11 @@ namespace PelvoVo.Models;
 [JsonSerializable(typeof(Job.GetJobRequest))]
 [JsonSerializable(typeof(Job.JobResponse))]
 
+// Apk, Firmware
+[JsonSerializable(typeof(Apk.ModData))]
+[JsonSerializable(typeof(List<Firmware.FirmwareData>))]
+[JsonSerializable(typeof(List<string>))]
+
 // Payment Models
 [JsonSerializable(typeof(Payment.Amount))]
 [JsonSerializable(typeof(Payment.Confirmation))]

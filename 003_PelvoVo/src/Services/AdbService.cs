@@ -8,6 +8,8 @@ public class AdbService
     private readonly LogHelper _logHelper;
     private readonly Paths _path;
     private readonly string _adbPassword = Config.GetValue("Adb:password")!;
+    // Устройство, выбранное пользователем: все команды adb идут на него через -s
+    private string _selectedDevice;
 
     public AdbService(LogHelper logHelper, Paths path)
     {
@@ -47,7 +49,7 @@ public class AdbService
                 StartInfo = new ProcessStartInfo
                 {
                     FileName = _path.AdbPath,
-                    Arguments = command,
+                    Arguments = _selectedDevice == null ? command : $"-s {_selectedDevice} {command}",
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
                     RedirectStandardInput = !string.IsNullOrEmpty(_adbPassword),
@@ -120,12 +122,7 @@ public class AdbService
         {
             var lines = result.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             var linesCount = lines.Length;
-            if (linesCount > 2)
-            {
-                ConsoleHelper.WriteLine("Подключено более двух устройств. Подключите только целевое устройство", ConsoleColor.White, ConsoleColor.Black);
-                ConsoleHelper.ExitOnAnyKey();
-            }
-            else if (linesCount == 1)
+            if (linesCount == 1)
             {
                 return null;
             }
@@ -136,7 +133,44 @@ public class AdbService
         return null;
     }
 
-    public string GetDeviceId(string device)
+    /// <summary>Строки "serial<TAB>state" из вывода adb devices.</summary>
+    public List<string> ListDevices()
+    {
+        var result = Execute("devices");
+        if (result == null) return new List<string>();
+        return result.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries)
+            .Skip(1)
+            .Where(line => line.Contains('\t'))
+            .ToList();
+    }
+
+    public void SetSelectedDevice(string id)
+    {
+        _selectedDevice = id;
+    }
+
+    public string SelectedDevice => _selectedDevice;
+
+    public static string GetDeviceState(string device)
+    {
+        if (string.IsNullOrEmpty(device)) return null;
+        var parts = device.Split('\t');
+        return parts.Length > 1 ? parts[1].Trim() : null;
+    }
+
+    public static string FormatDeviceLabel(string device)
+    {
+        var state = GetDeviceState(device) switch
+        {
+            "device" => "готово к работе",
+            "unauthorized" => "не авторизовано",
+            "offline" => "не в сети",
+            var other => other ?? "неизвестно"
+        };
+        return $"{GetDeviceId(device) ?? device.Split('\t')[0]} — {state}";
+    }
+
+    public static string GetDeviceId(string device)
     {
         if (string.IsNullOrEmpty(device)) return null;
         if (device.Contains("offline")) return null;
