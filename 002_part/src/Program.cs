@@ -108,6 +108,8 @@ public class UpdaterApp {
         var appUrl = $"{SrvUrl}/client/updates/application/app_latest_{platform}_{arch}{exeExtension}";
         Console.WriteLine(appUrl);
         _apiClient.DownloadFileAsync(appUrl, _paths.AppPath).GetAwaiter().GetResult();
+        // Скачанный файл на Linux/macOS без бита запуска не стартует
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(_paths.AppPath, File.GetUnixFileMode(_paths.AppPath) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
         Process.Start(_paths.AppPath);
     }
 }

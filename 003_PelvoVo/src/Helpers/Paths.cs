@@ -11,7 +11,7 @@ public class Paths
     private static readonly string Exe = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ".exe" : "";
 
     public static string SettingsPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CalteVo");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "CalteVo");
 
     public static string ToolsPath => Path.Combine(AppContext.BaseDirectory, "tools");
 
@@ -19,7 +19,7 @@ public class Paths
     public static string HuId { get; set; }
 
     private static string OldSettingsPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CalteVo");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.DoNotVerify), "CalteVo");
 
     public string AdbPath => Path.Combine(ToolsPath, "adb" + Exe);
     public string TempPath => Path.Combine(Path.GetTempPath(), "CalteVo");

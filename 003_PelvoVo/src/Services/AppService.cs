@@ -247,6 +247,8 @@ public class AppService(App app, Paths paths, LogHelper log, ApiClient apiClient
             log.Log("Gen file name", "D");
             var fileName =  $"{file_url}/client/updates/updater/updater_latest_{os}_{architecture}{exe}";
             apiClient.DownloadFileAsync(fileName, paths.UpdaterPath).GetAwaiter().GetResult();
+            // Скачанный файл на Linux/macOS без бита запуска не стартует
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(paths.UpdaterPath, File.GetUnixFileMode(paths.UpdaterPath) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
             ConsoleHelper.ContextWindow("Готово", ConsoleColor.Green, ConsoleColor.Green);
         }
     }

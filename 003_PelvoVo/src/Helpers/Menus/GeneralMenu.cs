@@ -386,16 +386,15 @@ namespace PelvoVo.Helpers.Menus
                     HideImmersiveStatusBarMenu();
                     break;
                 case "2":
-                    // settings put replaces the whole global policy_control value, so this write
-                    // also drops any navigation-bar rule written earlier, and the navigation
-                    // writes drop status-bar rules the same way.
-                    _adb.Shell("settings put global policy_control immersive.status=null");
+                    // settings put replaces the whole global policy_control value, so every write
+                    // below also drops the rule the other bar's menu wrote earlier.
+                    ShowImmersiveStatusBarMenu();
                     break;
                 case "3":
                     HideImmersiveNavigationBarMenu();
                     break;
                 case "4":
-                    _adb.Shell("settings put global policy_control immersive.navigation=null");
+                    ShowImmersiveNavigationBarMenu();
                     break;
             }
             ImmersiveMenu();
