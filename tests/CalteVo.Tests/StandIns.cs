@@ -177,9 +177,11 @@ public sealed class AppRun : IDisposable
     public string UnitFile(string devicePath, string serial = Serial) =>
         Path.Combine(AdbState, serial, "fs", devicePath.TrimStart('/'));
 
-    public Process Start(params string[] args)
+    public Process Start(params string[] args) => StartProgram("CalteVo", args);
+
+    public Process StartProgram(string program, string[] args)
     {
-        var start = new ProcessStartInfo(Path.Combine(AppDir, "CalteVo"))
+        var start = new ProcessStartInfo(Path.Combine(AppDir, program))
         {
             WorkingDirectory = AppDir,
             RedirectStandardInput = true,
@@ -196,9 +198,11 @@ public sealed class AppRun : IDisposable
     }
 
     /// <summary>Runs the program with the given input lines and returns its exit code and output.</summary>
-    public (int Code, string Output) Run(string input, params string[] args)
+    public (int Code, string Output) Run(string input, params string[] args) => RunProgram("CalteVo", input, args);
+
+    public (int Code, string Output) RunProgram(string program, string input, params string[] args)
     {
-        using var process = Start(args);
+        using var process = StartProgram(program, args);
         var output = new StringBuilder();
         process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
