@@ -188,7 +188,13 @@ public class CalteVoApp(
 
             await Ui.StatusAsync(Phase("Проверка доступа"), async ctx =>
             {
-                await Silence(() => _car.GrantPrepaidAccess(_carData!.HeadunitUid));
+                // Access applied here is missing from the car data identified above, so the car is
+                // identified again and the menus of this run show it.
+                await Silence(async () =>
+                {
+                    if (await _car.GrantPrepaidAccess(_carData!.HeadunitUid))
+                        _generalMenu.CarData = _carData = await _car.CarIdentifyAsync(false) ?? _carData;
+                });
 
                 // Hybrid data must be loaded before IsHybrid below. Firmware data and the hash set
                 // must be ready before ResolveInstallMode, or both checks run on empty data.

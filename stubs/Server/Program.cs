@@ -202,16 +202,23 @@ Post("/api/certificate/prepare", q =>
 {
     var uid = q["headunit_uid"];
     if (string.IsNullOrEmpty(uid)) return Err(422, "Не указан headunit_uid");
+    var cert = CertFor(uid, q["firmware"]);
+    return Json(new { headunit_uid = uid, fingerprint = cert.Fingerprint, created_at = cert.CreatedAt });
+});
+
+// One certificate per unit, made when it is first needed (prepared ahead, or by the first upload job).
+CertRec CertFor(string uid, string firmware)
+{
     if (!S.Certificates.TryGetValue(uid, out var cert))
     {
         var serial = Store.RandomHex(16);
         S.Certificates[uid] = cert = new CertRec
         {
-            HeadunitUid = uid, Firmware = q["firmware"], Serial = serial, Fingerprint = Store.Sha256Hex(serial), CreatedAt = Store.Now(),
+            HeadunitUid = uid, Firmware = firmware, Serial = serial, Fingerprint = Store.Sha256Hex(serial), CreatedAt = Store.Now(),
         };
     }
-    return Json(new { headunit_uid = uid, fingerprint = cert.Fingerprint, created_at = cert.CreatedAt });
-});
+    return cert;
+}
 
 // ---- apk ---------------------------------------------------------------------------------------
 
@@ -237,12 +244,13 @@ Post("/api/apk/uploadApks", q =>
     }
 
     // Processing finishes synchronously: copy every apk and add META-INF/CALTE.SF with the unit's fingerprint.
-    if (uid == null || !S.Certificates.TryGetValue(uid, out var cert))
+    if (uid == null)
     {
         job.Status = "failed";
-        job.Message = "Сертификат не подготовлен";
+        job.Message = "Не указан headunit_uid";
         return Json(JobJson(job, q.Base));
     }
+    var cert = CertFor(uid, S.Units.GetValueOrDefault(uid)?.Firmware);
     Directory.CreateDirectory(output);
     foreach (var name in names)
     {

@@ -245,7 +245,10 @@ public class ApiClient
         {
             ProgressCharacter = '─',
             ProgressBarOnBottom = true,
-            DisplayTimeInRealTime = false
+            // With false the library draws once from a timer that fires at once and disposes the
+            // timer field; a quick download has already nulled it, and the NullReferenceException
+            // on the timer thread ends the program. The real-time timer has no such step.
+            DisplayTimeInRealTime = true
         };
         using var progressBar = new ProgressBar((int)totalSize, string.Empty, options);
         var buffer = new byte[blockSize];

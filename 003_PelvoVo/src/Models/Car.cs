@@ -149,12 +149,13 @@ public class Car : BaseModel
             ConsoleHelper.Error(ErrorMessage(response));
     }
 
-    /// <summary>Применяет оплаченный, но еще не выданный доступ для этого ГУ.</summary>
-    public async Task GrantPrepaidAccess(string headunitUid)
+    /// <summary>Применяет оплаченный, но еще не выданный доступ для этого ГУ; true — доступ выдан сейчас.</summary>
+    public async Task<bool> GrantPrepaidAccess(string headunitUid)
     {
         var response = await _apiClient.SendRequestAsync<ErrorResponse>("/grantPrepaidAccess", HttpMethod.Post,
             new Dictionary<string, string> { { "headunit_uid", headunitUid } }, token: Token);
         _logHelper.Log(response is ErrorResponse granted ? granted.Message : ErrorMessage(response), "D");
+        return response is ErrorResponse;
     }
 
     private string? Prop(string name)
