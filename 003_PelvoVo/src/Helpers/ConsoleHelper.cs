@@ -79,7 +79,7 @@ public static class ConsoleHelper
         WriteLine("╚" + new string('═', width) + "╝", borderColor, Console.BackgroundColor);
     }
 
-    public static string StripTags(string text) => ColorTag.Replace(text, "");
+    private static string StripTags(string text) => ColorTag.Replace(text, "");
 
     public static void ContinueOnAnyKey()
     {

@@ -15,7 +15,7 @@ public class LogHelper
             try
             {
                 Directory.CreateDirectory(Paths.SettingsPath);
-                File.AppendAllText(new Paths().LogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{level}] {message}{Environment.NewLine}");
+                File.AppendAllText(Paths.LogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{level}] {message}{Environment.NewLine}");
             }
             catch (IOException)
             {
@@ -27,7 +27,7 @@ public class LogHelper
     /// <summary>При старте: журнал больше MaxLogSize переносится в log.old.txt, и новый начинается с нуля.</summary>
     public static void ManageLogFile()
     {
-        var log = new Paths().LogPath;
+        var log = Paths.LogPath;
         if (!File.Exists(log) || new FileInfo(log).Length < MaxLogSize) return;
         File.Move(log, Path.ChangeExtension(log, ".old.txt"), true);
     }

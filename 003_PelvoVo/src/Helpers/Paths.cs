@@ -33,5 +33,5 @@ public class Paths
     public string UserSettingsPath => Path.Combine(SettingsPath, "settings.json");
     public string OldTokenPath => Path.Combine(OldSettingsPath, "token");
     public string OldEulaPath => Path.Combine(OldSettingsPath, "eula");
-    public string LogPath => Path.Combine(SettingsPath, "log.txt");
+    public static string LogPath => Path.Combine(SettingsPath, "log.txt");
 }
