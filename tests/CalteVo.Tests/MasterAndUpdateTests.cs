@@ -31,6 +31,12 @@ public class MasterAndUpdateTests(ServerStandIn server)
         }.ToJsonString());
     }
 
+    /// <summary>The end of the name under which the program and the updater ask for their latest build on this machine, by their own rule.</summary>
+    private static readonly string Latest =
+        (OperatingSystem.IsWindows() ? "win" : OperatingSystem.IsMacOS() ? "osx" : OperatingSystem.IsLinux() ? "linux" : "unknown")
+        + "_" + System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLower()
+        + (OperatingSystem.IsWindows() ? ".exe" : "");
+
     /// <summary>A file the server stand-in offers for download, as a script that leaves a mark when started.</summary>
     private static void ServeScript(ServerStandIn standIn, string path, string script)
     {
@@ -114,7 +120,7 @@ public class MasterAndUpdateTests(ServerStandIn server)
         Versions(own, "2.0.0", "2.0.0", "1.0.0");
         using var run = new AppRun(own);
         var mark = Path.Combine(run.Dir, "new-app-started");
-        ServeScript(own, "client/updates/application/app_latest_linux_x64", $"echo started > {mark}");
+        ServeScript(own, "client/updates/application/app_latest_" + Latest, $"echo started > {mark}");
 
         var (_, output) = run.Run("");
         Assert.Contains("Ваша версия v.1.0.0 устарела. Сейчас начнется обновление до v.2.0.0", output);
@@ -129,7 +135,7 @@ public class MasterAndUpdateTests(ServerStandIn server)
     {
         using var own = new ServerStandIn();
         Versions(own, "1.0.0", "1.0.0", "1.0.1");
-        ServeScript(own, "client/updates/updater/updater_latest_linux_x64", "echo 1.0.1");
+        ServeScript(own, "client/updates/updater/updater_latest_" + Latest, "echo 1.0.1");
         using var run = new AppRun(own);
 
         var (_, output) = run.Run("");
@@ -148,7 +154,7 @@ public class MasterAndUpdateTests(ServerStandIn server)
         using var own = new ServerStandIn();
         using var run = new AppRun(own);
         var mark = Path.Combine(run.Dir, "forced");
-        ServeScript(own, "client/updates/application/app_latest_linux_x64", $"echo started > {mark}");
+        ServeScript(own, "client/updates/application/app_latest_" + Latest, $"echo started > {mark}");
 
         Assert.Equal("1.0.0", run.RunProgram("Updater", "", "--version").Output.Trim());
         Assert.Contains("Программа обновления", run.RunProgram("Updater", "").Output);
