@@ -13,13 +13,6 @@ public class MasterAndUpdateTests(ServerStandIn server)
     private static int MaxCars(ServerStandIn standIn) =>
         (int)standIn.State()["users"]!.AsArray().First(u => (string)u!["email"]! == MasterEmail)!["max_cars"]!;
 
-    private static void SavedSignIn(AppRun run, string email, string password)
-    {
-        Directory.CreateDirectory(run.SettingsDir);
-        File.WriteAllText(Path.Combine(run.SettingsDir, "eula"), "1");
-        File.WriteAllText(Path.Combine(run.SettingsDir, "token"), $"{email}:{password}:x");
-    }
-
     private static void Versions(ServerStandIn standIn, string appMin, string appLatest, string updaterMin)
     {
         static string Code(string v) => string.Concat(v.Split('.').Select((p, i) => i == 0 ? p : p.PadLeft(3, '0')));
@@ -81,9 +74,7 @@ public class MasterAndUpdateTests(ServerStandIn server)
     {
         using var own = new ServerStandIn();
         using var run = new AppRun(own).Unit("HUMASTER01");
-        SavedSignIn(run, MasterEmail, MasterPassword);
-        var token = own.Post("/user/signin", new { email = MasterEmail, password = MasterPassword, version = "1.0.0" })["token"]!.GetValue<string>();
-        own.Post("/car/addModelName", new { headunit_uid = "HUMASTER01", model_name = "Ellano CS55 / UNI-S" }, token);
+        var token = run.SignedIn(MasterEmail, MasterPassword, "HUMASTER01");
 
         var (_, none) = run.Run("n\n\n");
         Assert.Contains("Удалить данные пользователя на этом устройстве?", none);
