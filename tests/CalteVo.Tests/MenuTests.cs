@@ -307,13 +307,14 @@ public class MenuTests(ServerStandIn server)
 
         var (_, output) = run.Run("3\n00\n2\n00\n2\n\n0\nX\n");
         Assert.Equal(1, Count(output, "ES проводник уже установлен"));
-        foreach (var file in new[] { "ES.apk", "lib/arm/libmyaes.so", "lib/x86/libmyaes.so" })
+        var modes = run.UnitJson("modes", "HUMES00001");
+        using var package = ZipFile.OpenRead(Path.Combine(server.DataDir, "runtime", "files", "ellano", "preinstall", "UNIS", "root", "ES.zip"));
+        foreach (var file in package.Entries.Where(e => e.Name != "").Select(e => "/system/app/" + e.FullName))
         {
-            Assert.True(File.Exists(run.UnitFile("/system/app/ES/" + file, "HUMES00001")), file);
-            Assert.Equal("644", (string)run.UnitJson("modes", "HUMES00001")["/system/app/ES/" + file]!);
+            Assert.True(File.Exists(run.UnitFile(file, "HUMES00001")), file);
+            Assert.Equal("644", (string)modes[file]!);
+            Assert.Equal("755", (string)modes[Path.GetDirectoryName(file)!]!);
         }
-        Assert.Equal("755", (string)run.UnitJson("modes", "HUMES00001")["/system/app/ES"]!);
-        Assert.Equal("755", (string)run.UnitJson("modes", "HUMES00001")["/system/app/ES/lib/arm"]!);
         Assert.False(Directory.Exists(run.UnitFile("/data/local/tmp/ES", "HUMES00001")));
     }
 
