@@ -8,7 +8,7 @@ using static PelvoVo.Models.User;
 using CalteVo.Services;
 using static CalteVo.Services.NetworkService;
 
-namespace CalteVo;
+namespace CalteVo.Legacy;
 
 public class CalteVoApp
 {

@@ -7,7 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using PelvoVo.Services;
 using CalteVo.Services;
 
-namespace CalteVo;
+namespace CalteVo.Legacy;
 
 static class Program
 {

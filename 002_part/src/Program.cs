@@ -94,7 +94,6 @@ public class UpdaterApp {
 
     public void ForceUpdate() {
         ConsoleHelper.WriteColored("Старт обновления.", true);
-        File.Delete(_paths.AppPath);
         var SrvUrl = Config.GetValue<string>("Server:URL");
         // Определяем платформу, на которой запущено приложение
         string platform = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "win" :
@@ -107,7 +106,11 @@ public class UpdaterApp {
         // Формируем URL
         var appUrl = $"{SrvUrl}/client/updates/application/app_latest_{platform}_{arch}{exeExtension}";
         Console.WriteLine(appUrl);
-        _apiClient.DownloadFileAsync(appUrl, _paths.AppPath).GetAwaiter().GetResult();
+        // Программа заменяется только скачанным файлом: если загрузка не удалась, остается прежняя
+        var newAppPath = _paths.AppPath + ".new";
+        if (!_apiClient.DownloadFileAsync(appUrl, newAppPath).GetAwaiter().GetResult()) return;
+        File.Delete(_paths.AppPath);
+        File.Move(newAppPath, _paths.AppPath);
         // Скачанный файл на Linux/macOS без бита запуска не стартует
         if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(_paths.AppPath, File.GetUnixFileMode(_paths.AppPath) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
         Process.Start(_paths.AppPath);

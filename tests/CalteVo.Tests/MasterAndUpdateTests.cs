@@ -126,14 +126,26 @@ public class MasterAndUpdateTests(ServerStandIn server)
     {
         using var own = new ServerStandIn();
         Versions(own, "1.0.0", "1.0.0", "1.0.1");
-        ServeScript(own, "client/updates/updater/updater_latest_" + Latest, "echo 1.0.1");
         using var run = new AppRun(own);
+        var updater = Path.Combine(run.AppDir, "Updater");
 
+        // Nothing to download yet: the old updater stays and the program goes on
+        var (_, failed) = run.Run("\n");
+        Assert.Contains("Ошибка получения файла", failed);
+        Assert.Contains("Условие соглашения", failed);
+        Assert.Equal("1.0.0", run.RunProgram("Updater", "", "--version").Output.Trim());
+
+        ServeScript(own, "client/updates/updater/updater_latest_" + Latest, "echo 1.0.1");
         var (_, output) = run.Run("");
         Assert.Contains("Версия Апдейтера v.1.0.0 устарела", output);
         Assert.Equal("1.0.1", run.RunProgram("Updater", "", "--version").Output.Trim());
 
-        File.Delete(Path.Combine(run.AppDir, "Updater"));
+        // An updater that does not start tells no version and is downloaded again
+        File.SetUnixFileMode(updater, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        Assert.Contains("Версия Апдейтера v. устарела", run.Run("").Output);
+        Assert.Equal("1.0.1", run.RunProgram("Updater", "", "--version").Output.Trim());
+
+        File.Delete(updater);
         var (_, missing) = run.Run("\n");
         Assert.Contains("Updater удален. Программа не будет обновляться.", missing);
         Assert.Contains("Условие соглашения", missing);
@@ -145,10 +157,17 @@ public class MasterAndUpdateTests(ServerStandIn server)
         using var own = new ServerStandIn();
         using var run = new AppRun(own);
         var mark = Path.Combine(run.Dir, "forced");
-        ServeScript(own, "client/updates/application/app_latest_" + Latest, $"echo started > {mark}");
 
         Assert.Equal("1.0.0", run.RunProgram("Updater", "", "--version").Output.Trim());
         Assert.Contains("Программа обновления", run.RunProgram("Updater", "").Output);
+
+        // Nothing to download: the installed program stays
+        var program = File.ReadAllBytes(Path.Combine(run.AppDir, "CalteVo"));
+        Assert.Contains("Ошибка получения файла", run.RunProgram("Updater", "\n", "-f").Output);
+        Assert.Equal(program, File.ReadAllBytes(Path.Combine(run.AppDir, "CalteVo")));
+        Assert.False(File.Exists(mark));
+
+        ServeScript(own, "client/updates/application/app_latest_" + Latest, $"echo started > {mark}");
 
         var (_, forced) = run.RunProgram("Updater", "", "-f");
         Assert.Contains("Старт обновления.", forced);

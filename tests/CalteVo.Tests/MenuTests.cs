@@ -107,7 +107,7 @@ public class MenuTests(ServerStandIn server)
     public void ApkFolder_WithoutResigning_IsOfferedOnUnsignedFirmware_AndInstallsTheFileAsIs()
     {
         using var run = Car("HUMAPK0002");
-        ApkInFolder(run, "plain.apk", "com.example.plain");
+        ApkInFolder(run, "plain app.apk", "com.example.plain");
 
         var (_, output) = run.Run("1\n2\n\nX\n");
         Assert.Contains("2. Установить без смены подписи", output);
@@ -304,6 +304,9 @@ public class MenuTests(ServerStandIn server)
     public void UnisService_EsExplorer_IsInstalledAsASystemApp_AndTheSecondTimeSaysAlreadyInstalled()
     {
         using var run = Car("HUMES00001");
+        // Left by an earlier run that stopped after unpacking
+        Directory.CreateDirectory(Path.Combine(run.Temp, "CalteVo", "ES"));
+        File.WriteAllText(Path.Combine(run.Temp, "CalteVo", "ES", "ES.apk"), "old");
 
         var (_, output) = run.Run("3\n00\n2\n00\n2\n\n0\nX\n");
         Assert.Equal(1, Count(output, "ES проводник уже установлен"));

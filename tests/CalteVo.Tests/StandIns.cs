@@ -112,6 +112,8 @@ public sealed class AppRun : IDisposable
     public string Home => Path.Combine(Dir, "home");
     public string AdbState => Path.Combine(Dir, "adb");
     public string SettingsDir => Path.Combine(Home, ".config", "CalteVo");
+    /// <summary>The system temp folder, with a space in its path as under a user name with a space.</summary>
+    public string Temp => Path.Combine(Dir, "temp folder");
     public ServerStandIn Server { get; }
 
     private readonly List<JsonObject> _devices = [];
@@ -134,6 +136,7 @@ public sealed class AppRun : IDisposable
         File.CreateSymbolicLink(Path.Combine(AppDir, "tools/scrcpy"), Path.Combine(Repo.Root, "stubs/scrcpy/scrcpy"));
         Directory.CreateDirectory(AdbState);
         Directory.CreateDirectory(Home);
+        Directory.CreateDirectory(Temp);
     }
 
     /// <summary>Attaches a head unit to the adb stand-in; props override the unit's defaults.</summary>
@@ -191,6 +194,7 @@ public sealed class AppRun : IDisposable
         };
         foreach (var arg in args) start.ArgumentList.Add(arg);
         start.Environment["HOME"] = Home;
+        start.Environment["TMPDIR"] = Temp;
         start.Environment.Remove("XDG_CONFIG_HOME");
         start.Environment["ADB_STUB_STATE"] = AdbState;
         start.Environment["TERM"] = "dumb";

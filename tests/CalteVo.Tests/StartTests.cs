@@ -51,6 +51,8 @@ public class StartTests(ServerStandIn server)
         Assert.Contains("Почта:", wrong);
         Assert.Contains("Выберите ваш автомобиль", wrong);
         Assert.StartsWith("new-user@calte.test:secret1:", File.ReadAllText(Path.Combine(run.SettingsDir, "token")));
+        // The saved password is readable by its owner alone, also when the file was there before
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(run.SettingsDir, "token")));
     }
 
     [Fact]

@@ -29,7 +29,7 @@ public class EllanoCS35(
 
         ApiClient.DownloadFileAsync(url, destinationPath).GetAwaiter().GetResult();
         string androidPath = "/system/app/" + launcher + "/" + fileName;
-        AdbService.Execute($"push {destinationPath} {androidPath}", false, true, false);
+        AdbService.Execute($"push \"{destinationPath}\" {androidPath}", false, true, false);
         AdbService.Shell("chmod 644 " + androidPath);
         File.Delete(destinationPath);
         // Only these two launchers get their data folder wiped. Any other name keeps its data.

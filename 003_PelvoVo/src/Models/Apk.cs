@@ -120,15 +120,15 @@ public class Apk : BaseModel
             _logHelper.Log("Копирование в ГУ: " + hmiPath);
             // The pm route installs from a copy on the device: push to AndroidTempPath, install
             // from there, then delete the copy.
-            _adbService.Execute("push " + filePath + " " + _paths.AndroidTempPath, false);
-            _adbService.Shell("pm install -g -r -d " + hmiPath, false);
-            _adbService.Shell("rm " + hmiPath);
+            _adbService.Execute("push \"" + filePath + "\" " + _paths.AndroidTempPath, false);
+            _adbService.Shell("pm install -g -r -d '" + hmiPath + "'", false);
+            _adbService.Shell("rm '" + hmiPath + "'");
         }
         else if (method == "adb")
         {
             // The adb route installs directly from the host path, with no temporary copy on the
             // device.
-            _adbService.Execute("install -r -d -g " + filePath);
+            _adbService.Execute("install -r -d -g \"" + filePath + "\"");
         }
     }
 
@@ -157,7 +157,7 @@ public class Apk : BaseModel
                 return response;
             
             case Dictionary<string, object> dict:
-                Console.WriteLine(dict["message"]);
+                Console.WriteLine(dict.TryGetValue("message", out var message) ? message : dict.GetValueOrDefault("error"));
                 break;
             
             default:

@@ -51,7 +51,7 @@ public class App
                     }
                     else
                     {
-                        ConsoleHelper.Error(errorDict["message"].ToString(), ConsoleColor.Red);
+                        ConsoleHelper.Error(errorDict.TryGetValue("message", out var message) ? message.ToString() : "Сервер недоступен", ConsoleColor.Red);
                     }
                     break;
                 

@@ -44,7 +44,7 @@ public class AdbService
         {
             _logHelper.Log("Command: " + command, "D");
 
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -67,8 +67,10 @@ public class AdbService
                 process.StandardInput.Close();
             }
 
+            // stderr читается параллельно: иначе adb, заполнив его буфер, ждет вечно
+            var errorTask = process.StandardError.ReadToEndAsync();
             var output = process.StandardOutput.ReadToEnd();
-            var error = process.StandardError.ReadToEnd();
+            var error = errorTask.GetAwaiter().GetResult();
             process.WaitForExit();
             _logHelper.Log(output, "D");
             _logHelper.Log(error, "D");
@@ -222,6 +224,7 @@ public class AdbService
         if (!to.StartsWith('/'))
         {
             ConsoleHelper.Error("[_to] Неверный путь. Путь должен начинатсья с \"/\"", ConsoleColor.Red, ConsoleColor.Black);
+            return false;
         }
         var result = Execute($"push \"{from}\" \"{to}\"");
         if (result != null)

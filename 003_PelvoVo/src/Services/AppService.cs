@@ -27,11 +27,12 @@ public class AppService(App app, Paths paths, LogHelper log, ApiClient apiClient
             if (string.IsNullOrWhiteSpace(credentials))
                 return null;
 
+            // Почта до первого двоеточия, токен после последнего: пароль может содержать двоеточие
             var parts = credentials.Split(":");
-            if (parts.Length != 3)
+            if (parts.Length < 3)
                 return null;
 
-            return (parts[0], parts[1], parts[2]);
+            return (parts[0], string.Join(":", parts[1..^1]), parts[^1]);
         }
         catch (IOException e)
         {
@@ -46,6 +47,13 @@ public class AppService(App app, Paths paths, LogHelper log, ApiClient apiClient
         try
         {
             string credentials = $"{email}:{password}:{token}";
+            // Файл с паролем доступен только владельцу: права ставятся до записи данных (в Windows
+            // папка настроек и так лежит в профиле пользователя)
+            if (!OperatingSystem.IsWindows())
+            {
+                File.WriteAllText(paths.TokenFilePath, "");
+                File.SetUnixFileMode(paths.TokenFilePath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            }
             File.WriteAllText(paths.TokenFilePath, credentials);
             return (email, password, token);
         }
@@ -109,6 +117,8 @@ public class AppService(App app, Paths paths, LogHelper log, ApiClient apiClient
 
     private int GenerateVersionCode(string version)
     {
+        // Непрочитанная версия (Updater не запустился или ничего не вывел) считается самой старой
+        if (string.IsNullOrEmpty(version)) return 0;
         string versionCode = "";
         var versionPart = version.Split('.');
         for (int i = 0; i < versionPart.Length; i++)
@@ -235,7 +245,6 @@ public class AppService(App app, Paths paths, LogHelper log, ApiClient apiClient
                 ConsoleHelper.ExitOnAnyKey();
             }
             ConsoleHelper.WriteColored("Старт обновления.", true);
-            File.Delete(paths.UpdaterPath);
             
             var file_url = Config.GetValue<string>("Server:URL");
             var os = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "win" :
@@ -246,7 +255,11 @@ public class AppService(App app, Paths paths, LogHelper log, ApiClient apiClient
             var exe = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ".exe" : "";
             log.Log("Gen file name", "D");
             var fileName =  $"{file_url}/client/updates/updater/updater_latest_{os}_{architecture}{exe}";
-            apiClient.DownloadFileAsync(fileName, paths.UpdaterPath).GetAwaiter().GetResult();
+            // Прежний Updater заменяется только скачанным файлом: если загрузка не удалась, он остается
+            var newUpdaterPath = paths.UpdaterPath + ".new";
+            if (!apiClient.DownloadFileAsync(fileName, newUpdaterPath).GetAwaiter().GetResult()) return;
+            File.Delete(paths.UpdaterPath);
+            File.Move(newUpdaterPath, paths.UpdaterPath);
             // Скачанный файл на Linux/macOS без бита запуска не стартует
             if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(paths.UpdaterPath, File.GetUnixFileMode(paths.UpdaterPath) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
             ConsoleHelper.ContextWindow("Готово", ConsoleColor.Green, ConsoleColor.Green);
@@ -256,7 +269,7 @@ public class AppService(App app, Paths paths, LogHelper log, ApiClient apiClient
     {
         try
         {
-            Process process = new Process();
+            using Process process = new Process();
             ProcessStartInfo startInfo = new ProcessStartInfo
             {
                 FileName = paths.UpdaterPath,

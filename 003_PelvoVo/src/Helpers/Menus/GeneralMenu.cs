@@ -275,7 +275,7 @@ namespace PelvoVo.Helpers.Menus
                     if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                     {
                         // Windows
-                        Process.Start("powershell", "-Command Start-Process powershell -ArgumentList -NoExit");
+                        Process.Start("powershell", "-Command Start-Process powershell -ArgumentList '-NoExit'");
                     }
                     else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
                     {

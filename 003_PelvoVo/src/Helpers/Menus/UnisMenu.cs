@@ -291,15 +291,14 @@ public class UnisMenu(
 
                 _apiClient.DownloadFileAsync(es_source,
                     Path.Combine(_paths.TempPath, zipFilename)).GetAwaiter().GetResult();
-                // The archive unpacks to TempPath/ES, which is es_folderPath. A leftover ES folder
-                // from an interrupted run makes this extraction throw, because it does not
-                // overwrite.
+                // The archive unpacks to TempPath/ES, which is es_folderPath. Files left there by an
+                // interrupted run are overwritten.
                 System.IO.Compression.ZipFile.ExtractToDirectory(Path.Combine(_paths.TempPath, zipFilename),
-                    _paths.TempPath);
+                    _paths.TempPath, true);
                 // Root and a remount must come before the move into /system/app.
                 _adbService.RootStatus();
                 _adbService.RemountStatus();
-                _adbService.Execute("push " + es_folderPath + " " + _paths.AndroidTempPath);
+                _adbService.Execute("push \"" + es_folderPath + "\" " + _paths.AndroidTempPath);
                 // The folder is pushed to the unit's temp path first, then moved into /system/app
                 // by the shell.
                 _adbService.Shell("mv " + _paths.AndroidTempPath + "/ES /system/app/");

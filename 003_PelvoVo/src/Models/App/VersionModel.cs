@@ -1,4 +1,4 @@
-namespace PelvoVo.Models.App
+namespace PelvoVo.Models.AppModels
 {
     public record VersionData(
         string MinVersion,

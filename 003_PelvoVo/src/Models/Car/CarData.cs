@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace PelvoVo.Models.Car
+namespace PelvoVo.Models.CarModels
 {
     #region Base Response Model
 
