@@ -115,6 +115,24 @@ public class MenuTests(ServerStandIn server)
             Assert.Null(apk.GetEntry("META-INF/CALTE.SF"));
         Assert.DoesNotContain(server.State()["jobs"]!.AsObject(), j => (string)j.Value!["headunit_uid"]! == "HUMAPK0002");
         Assert.Contains(Installs("HUMAPK0002"), i => (string)i["package_name"]! == "com.example.plain");
+
+        // The server is gone when the install is to be recorded: the failure is printed and the install goes on
+        using var own = new ServerStandIn();
+        using var offline = new AppRun(own).Unit("HUMAPK0003");
+        offline.SignedIn("humapk0003@menu.test", modelFor: "HUMAPK0003");
+        ApkInFolder(offline, "plain.apk", "com.example.plain");
+        using var process = offline.Start();
+        var shown = new StringBuilder();
+        process.OutputDataReceived += (_, e) => { lock (shown) shown.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        for (var i = 0; i < 300 && !shown.ToString().Contains("Главное меню"); i++) Thread.Sleep(100);
+        own.Stop();
+        process.StandardInput.Write("1\n2\n\n");
+        process.StandardInput.Close();
+        Assert.True(process.WaitForExit(30000));
+        process.WaitForExit();
+        Assert.NotNull(Package(offline, "HUMAPK0003", "com.example.plain"));
+        lock (shown) Assert.Contains("Готово", shown.ToString());
     }
 
     [Fact]
