@@ -289,8 +289,8 @@ public class MenuTests(ServerStandIn server)
         var (_, output) = run.Run("3\n1\n1\n1\n1\n2\n4\n0\n0\nX\n");
         Assert.Contains("CS 55 / UNI-S | Установка модов", output);
         var log = run.UnitLog("HUMNAV0001");
-        Assert.Contains("pm install -g -r -d /data/local/tmp/yanavi_15.9.2.apk", log);
-        Assert.Contains("pm install -g -r -d /data/local/tmp/yanavi_21.4.1.apk", log);
+        Assert.Contains("pm install -g -r -d '/data/local/tmp/yanavi_15.9.2.apk'", log);
+        Assert.Contains("pm install -g -r -d '/data/local/tmp/yanavi_21.4.1.apk'", log);
         Assert.Equal(2, (int)Package(run, "HUMNAV0001", "ru.yandex.yandexnavi")!["installs"]!);
         Assert.True(Directory.Exists(run.UnitFile("/resources/dadao/ru.yandex.yandexnavi/files/mapkit", "HUMNAV0001")));
         Assert.False(Directory.Exists(Path.GetDirectoryName(tencent)));
