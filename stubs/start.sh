@@ -6,7 +6,7 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 port=${CALTE_PORT:-5080}
-out="$root/001_CalteVo/bin/Debug/net10.0"
+out="$root/CalteVo/bin/Debug/net10.0"
 
 log=$(dotnet build "$root/CalteVo.sln" -v q --nologo 2>&1) || { echo "$log" >&2; exit 1; }
 mkdir -p "$out/tools"

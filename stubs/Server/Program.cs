@@ -1,5 +1,5 @@
 // Stand-in for the service's server (sign-in, cars, access, jobs, files, billing): a small local replacement for tests and runs, not the real service.
-// This file: start-up and the HTTP endpoints the client models in 003_PelvoVo/src/Models call. Nothing here takes real money:
+// This file: start-up and the HTTP endpoints the client models in PelvoVo/src/Models call. Nothing here takes real money:
 // a payment becomes paid only through POST /test/payments/{id}/paid.
 using System.Globalization;
 using System.IO.Compression;

@@ -121,7 +121,7 @@ public sealed class AppRun : IDisposable
     public AppRun(ServerStandIn server, string? serverUrl = null)
     {
         Server = server;
-        var output = Path.Combine(Repo.Root, "001_CalteVo/bin", Repo.Configuration, "net10.0");
+        var output = Path.Combine(Repo.Root, "CalteVo/bin", Repo.Configuration, "net10.0");
         foreach (var file in Directory.GetFiles(output, "*", SearchOption.AllDirectories))
         {
             if (file.StartsWith(Path.Combine(output, "tools")) || file.StartsWith(Path.Combine(output, "apk"))) continue;
