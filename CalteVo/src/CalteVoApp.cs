@@ -153,8 +153,8 @@ public class CalteVoApp(
                 ctx.Status(Phase("Регистрация устройства"));
                 await Silence(async () =>
                 {
-                    var (uniqueId, hWinfo) = HwHelper.GetUniqueId();
-                    await _hardware.AddDataAsync(uniqueId, hWinfo, _carData.HeadunitUid);
+                    var (uniqueId, hwInfo) = HwHelper.GetUniqueId();
+                    await _hardware.AddDataAsync(uniqueId, hwInfo, _carData.HeadunitUid);
                 });
             });
 
@@ -263,14 +263,13 @@ public class CalteVoApp(
             }
             items.Add(("<refresh>", "R", "Обновить список"));
 
-            var rest = Ui.Menu(
+            var selectedRaw = Ui.Menu(
                 "Обнаружено несколько ADB-устройств",
                 items,
                 "Выберите ГУ для работы. Лишнее устройство (телефон, эмулятор) — отключите или выберите нужный пункт.");
 
-            if (rest == "<refresh>") continue;
+            if (selectedRaw == "<refresh>") continue;
 
-            var selectedRaw = rest;
             var state = AdbService.GetDeviceState(selectedRaw);
             var selectedId = AdbService.GetDeviceId(selectedRaw);
 
@@ -330,7 +329,6 @@ public class CalteVoApp(
     public async Task ClearCredentials()
     {
         ConsoleHelper.FixConsoleEncoding();
-        Paths paths = new Paths();
         // Per-user settings are deleted first, then the machine-wide folder. Only a missing-rights
         // error on the latter is reported. Other IO errors propagate to the caller.
         if (Directory.Exists(Paths.SettingsPath)) { Directory.Delete(Paths.SettingsPath, true); }

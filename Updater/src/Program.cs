@@ -22,11 +22,11 @@ internal static class UpdaterProgram {
             rootCommand.AddOption(forceUpdateOption);
             rootCommand.SetHandler(async (force) => {
                 if (force) {
-                    var App = services.BuildServiceProvider().GetRequiredService<UpdaterApp>();
-                    App.ForceUpdate();
+                    var app = services.BuildServiceProvider().GetRequiredService<UpdaterApp>();
+                    app.ForceUpdate();
                 } else {
-                    var App = services.BuildServiceProvider().GetRequiredService<UpdaterApp>();
-                    App.RunApp();
+                    var app = services.BuildServiceProvider().GetRequiredService<UpdaterApp>();
+                    app.RunApp();
                 }
             }, forceUpdateOption);
 
@@ -94,7 +94,7 @@ public class UpdaterApp {
 
     public void ForceUpdate() {
         ConsoleHelper.WriteColored("Старт обновления.", true);
-        var SrvUrl = Config.GetValue<string>("Server:URL");
+        var serverUrl = Config.GetValue<string>("Server:URL");
         // Определяем платформу, на которой запущено приложение
         string platform = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "win" :
                           RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? "osx" :
@@ -104,7 +104,7 @@ public class UpdaterApp {
         string arch = RuntimeInformation.ProcessArchitecture.ToString().ToLower();
         string exeExtension = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ".exe" : "";
         // Формируем URL
-        var appUrl = $"{SrvUrl}/client/updates/application/app_latest_{platform}_{arch}{exeExtension}";
+        var appUrl = $"{serverUrl}/client/updates/application/app_latest_{platform}_{arch}{exeExtension}";
         Console.WriteLine(appUrl);
         // Программа заменяется только скачанным файлом: если загрузка не удалась, остается прежняя
         var newAppPath = _paths.AppPath + ".new";

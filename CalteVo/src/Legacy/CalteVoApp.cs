@@ -25,7 +25,7 @@ public class CalteVoApp
     private readonly Job _job;
     private readonly Apk _apk;
     private readonly Payment _payment;
-    private readonly Certificate _login;
+    private readonly Certificate _certificate;
 
     private CarData _carData;
     private UserData _userData;
@@ -63,7 +63,7 @@ public class CalteVoApp
         _job = job;
         _apk = apk;
         _payment = payment;
-        _login = certificate;
+        _certificate = certificate;
     }
 
     public async Task RunAsync()
@@ -101,7 +101,7 @@ public class CalteVoApp
         // left out here would make its calls without it.
         _car.SetToken(token);
         _master.SetToken(token);
-        _login.SetToken(token);
+        _certificate.SetToken(token);
         _payment.SetToken(token);
         _apk.SetToken(token);
         _job.SetToken(token);
@@ -137,7 +137,7 @@ public class CalteVoApp
         }
 
         // Проверить и подготовить сертификат
-        await _login.PrepareCertificate(_carData);
+        await _certificate.PrepareCertificate(_carData);
         _generalMenu.MainMenu();
     }
 

@@ -21,8 +21,8 @@ public class EllanoBaseCar(
     /// </summary>
     public void CheckConnect()
     {
-        var steeringCode = AdbService.GetDeviceId(AdbService.Devices());
-        if (steeringCode == null)
+        var deviceId = AdbService.GetDeviceId(AdbService.Devices());
+        if (deviceId == null)
         {
             ConsoleHelper.Error("Соединение с устройством потеряно");
             ConsoleHelper.ExitOnAnyKey();

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace PelvoVo.Helpers;
 
 public static class Helper
@@ -19,11 +17,5 @@ public static class Helper
             ConsoleHelper.ExitOnAnyKey();
         else
             ConsoleHelper.ContinueOnAnyKey();
-    }
-
-    public static string GenerateCustomId(int length)
-    {
-        const string chars = "abcdefghijklmnopqrstuvwxyz0123456789";
-        return RandomNumberGenerator.GetString(chars, length);
     }
 }

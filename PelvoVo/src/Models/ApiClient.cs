@@ -237,7 +237,6 @@ public class ApiClient
         // 0 when the server sends no Content-Length.
         var totalSize = response.Content.Headers.ContentLength ?? 0L;
         var blockSize = 8192;
-        var file = Helper.GenerateCustomId(16);
         await using var contentStream = await response.Content.ReadAsStreamAsync();
         // FileMode.Create truncates an existing file at this path.
         await using var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None, blockSize, true);

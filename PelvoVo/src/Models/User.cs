@@ -76,9 +76,7 @@ namespace PelvoVo.Models
                 (email, password) = _menu.RegAuthMenu();
             }
 
-            var authResult = await AuthUser(email, password);
-
-            return authResult;
+            return await AuthUser(email, password);
         }
         
         /// <summary>

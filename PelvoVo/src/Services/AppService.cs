@@ -144,10 +144,10 @@ public class AppService(App app, Paths paths, LogHelper log, ApiClient apiClient
         }
 
         return int.Parse(versionCode);
-        }
+    }
 
-        public void RestoreOldTokenData()
-        {
+    public void RestoreOldTokenData()
+    {
         if (File.Exists(paths.OldTokenPath))
         {
             File.Copy(paths.OldTokenPath, paths.TokenFilePath, true);
@@ -156,12 +156,12 @@ public class AppService(App app, Paths paths, LogHelper log, ApiClient apiClient
         if (File.Exists(paths.OldEulaPath))
         {
             File.Copy(paths.OldEulaPath, paths.EulaPath, true);
-            }
         }
+    }
 
     public void ShowEula()
     {
-        string eulacshtmlg =@"### 1. Общие положения
+        string eulaText = @"### 1. Общие положения
 Настоящее Пользовательское соглашение (далее – «Соглашение») регулирует условия использования программы, позволяющей устанавливать приложения в головное устройство автомобилей марки Ellano, а также запускать скрытые приложения, скрывать установленные приложения или отображать их вновь (далее – «Программа»). Используя Программу, Вы соглашаетесь с условиями данного Соглашения.
 
 ### 2. Цели использования
@@ -204,7 +204,7 @@ public class AppService(App app, Paths paths, LogHelper log, ApiClient apiClient
 
         var menu = new Dictionary<string, string>();
 
-        var choose = Menu.CreateMenu("Условие соглашения", menu, eulacshtmlg);
+        var choose = Menu.CreateMenu("Условие соглашения", menu, eulaText);
         if (choose is "y" or "yes" or "Y")
         {
             File.WriteAllText(paths.EulaPath, "1");
@@ -226,16 +226,16 @@ public class AppService(App app, Paths paths, LogHelper log, ApiClient apiClient
         
         log.Log("UpdaterUpdate запущен", "D");
         var versions = app.GetVersionAsync().GetAwaiter().GetResult();
-        var serverVersion = versions.Updater.MinCode;
-        var serverCode = versions.Updater.LatestCode;
-        log.Log($"Server Version: {serverVersion} - {serverCode}", "D");
+        var serverMinCode = versions.Updater.MinCode;
+        var serverLatestCode = versions.Updater.LatestCode;
+        log.Log($"Server Version: {serverMinCode} - {serverLatestCode}", "D");
 
         
         _updaterVersion = GetUpdaterVersion();
         int updaterVersionCode = GenerateVersionCode(_updaterVersion);
         log.Log($"Version: {updaterVersionCode} - {_updaterVersion}", "D");
 
-        if (updaterVersionCode < serverVersion)
+        if (updaterVersionCode < serverMinCode)
         {
             ConsoleHelper.ContextWindow($"Версия Апдейтера v.{_updaterVersion} устарела. Сейчас начнется обновление до v.{versions.Updater.LatestVersion}", ConsoleColor.DarkRed, ConsoleColor.Red);
             
@@ -246,7 +246,7 @@ public class AppService(App app, Paths paths, LogHelper log, ApiClient apiClient
             }
             ConsoleHelper.WriteColored("Старт обновления.", true);
             
-            var file_url = Config.GetValue<string>("Server:URL");
+            var serverUrl = Config.GetValue<string>("Server:URL");
             var os = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "win" :
                 RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? "osx" :
                 RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "linux" : "unknown";
@@ -254,10 +254,10 @@ public class AppService(App app, Paths paths, LogHelper log, ApiClient apiClient
             var architecture = RuntimeInformation.ProcessArchitecture.ToString().ToLower();
             var exe = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ".exe" : "";
             log.Log("Gen file name", "D");
-            var fileName =  $"{file_url}/client/updates/updater/updater_latest_{os}_{architecture}{exe}";
+            var updaterUrl = $"{serverUrl}/client/updates/updater/updater_latest_{os}_{architecture}{exe}";
             // Прежний Updater заменяется только скачанным файлом: если загрузка не удалась, он остается
             var newUpdaterPath = paths.UpdaterPath + ".new";
-            if (!apiClient.DownloadFileAsync(fileName, newUpdaterPath).GetAwaiter().GetResult()) return;
+            if (!apiClient.DownloadFileAsync(updaterUrl, newUpdaterPath).GetAwaiter().GetResult()) return;
             File.Delete(paths.UpdaterPath);
             File.Move(newUpdaterPath, paths.UpdaterPath);
             // Скачанный файл на Linux/macOS без бита запуска не стартует

@@ -61,49 +61,48 @@ namespace PelvoVo.Helpers.Menus
                     { "1", "Ellano Alsvin" },
                     { "2", "Ellano EADO Plus" },
                     { "3", "Ellano Lamore" },
-					{ "4", "Ellano CS35 Plus New" },
-					{ "5", "Ellano CS55 / UNI-S" },
-					{ "6", "Ellano CS75 Plus" },
+                    { "4", "Ellano CS35 Plus New" },
+                    { "5", "Ellano CS55 / UNI-S" },
+                    { "6", "Ellano CS75 Plus" },
                     { "7", "Ellano CS75 Plus New" },
-					{ "8", "Ellano CS95" },
-					{ "9", "Ellano CS95 New" },
-					{ "10", "Ellano UNI-T" },
-					{ "11", "Ellano UNI-V" },
-					{ "12", "Ellano UNI-K" },
-					{ "13", "Ellano HUNTER Plus" },
+                    { "8", "Ellano CS95" },
+                    { "9", "Ellano CS95 New" },
+                    { "10", "Ellano UNI-T" },
+                    { "11", "Ellano UNI-V" },
+                    { "12", "Ellano UNI-K" },
+                    { "13", "Ellano HUNTER Plus" },
                     { "14", "Я тестирую приложение через телефон" },
                     { "15", "ДРУГОЕ" }
                 };
 
-                string? result_model = null;
+                string? resultModel = null;
 
                 var carNameIndex = CreateMenu("Выберите ваш автомобиль", models,
                 "Если автомобиля нет в списке, укажите его вручную\n" +
                 "Для улучшения сервиса указывайте реальные марку и модель.");
 
                 // Keys 1–13 record their listed names; 14 records "Phone test" rather than its
-                // menu text; 15 asks for free text. Any other number leaves result_model null, so
+                // menu text; 15 asks for free text. Any other number leaves resultModel null, so
                 // nothing is recorded.
                 if (int.Parse(carNameIndex) < 14)
-                    result_model = models[carNameIndex];
+                    resultModel = models[carNameIndex];
 
                 else if (int.Parse(carNameIndex) == 14)
-                    result_model = "Phone test";
+                    resultModel = "Phone test";
 
                 else if (int.Parse(carNameIndex) == 15)
-                    result_model = InputMenu("Укажите модель вашего автомобиля", ConsoleColor.DarkCyan);
+                    resultModel = InputMenu("Укажите модель вашего автомобиля", ConsoleColor.DarkCyan);
 
-                if (result_model != null)
+                if (resultModel != null)
                 {
                     _logHelper.Log($"Модель выбрана", "D");
                     _logHelper.Log($"Добавление модели к данным автомобиля", "D");
-                    var modelNameArgs = new Car.ModelNameRequest(CarData.HeadunitUid, result_model);
                     // The model is sent for the head unit on every choice, but the firmware
                     // mapping is only added when the lookup returns false.
-                    _car.AddModelName(CarData.HeadunitUid, result_model).GetAwaiter().GetResult();
+                    _car.AddModelName(CarData.HeadunitUid, resultModel).GetAwaiter().GetResult();
                     _logHelper.Log($"Поиск модели привязанной к прошивке авто", "D");
                     if (!_car.GetCarModelByFirmware(CarData.Firmware).GetAwaiter().GetResult())
-                        _car.AddCarModelByFirmware(CarData.Firmware, result_model).GetAwaiter().GetResult();
+                        _car.AddCarModelByFirmware(CarData.Firmware, resultModel).GetAwaiter().GetResult();
                 }
 
             }
@@ -122,7 +121,6 @@ namespace PelvoVo.Helpers.Menus
         {
             if (CarData.Uid != null)
             {
-
                 _car.CreateSecurityPatch(CarData);
             }
 
@@ -144,7 +142,6 @@ namespace PelvoVo.Helpers.Menus
             // Item 3 exists only for these two firmware prefixes. Case "3" checks the same
             // prefixes, so on other firmware it does nothing.
             if (CarData.Firmware.StartsWith("OS_S111MCA"))
-
             {
                 menuItems["3"] = Tp.Submenu + " ::green::CS 35 Plus NEW::/::";
             }
@@ -232,12 +229,12 @@ namespace PelvoVo.Helpers.Menus
                 case "ha":
                     _headunitService.HideInstalledApks();
                     break;
-                    case "SA":
+                case "SA":
                 case "sa":
                     _headunitService.ShowInstalledApks();
                     break;
-                    case "00":
-                    AdditioanlMenu();
+                case "00":
+                    AdditionalMenu();
                     break;
                 case "0":
                 case "X":
@@ -256,7 +253,7 @@ namespace PelvoVo.Helpers.Menus
         /// Extra tools. "0" goes to MainMenu, which does not return normally; every other choice
         /// redraws this menu.
         /// </summary>
-        private void AdditioanlMenu()
+        private void AdditionalMenu()
         {
             var menuItems = new Dictionary<string, string>();
             menuItems["1"] = "Открыть терминал с поддержкой ADB";
@@ -281,16 +278,16 @@ namespace PelvoVo.Helpers.Menus
                     {
                         // Linux
                         string[] terminals = { "gnome-terminal", "konsole", "xfce4-terminal", "lxterminal", "mate-terminal", "tilix", "terminator", "kitty", "alacritty", "xterm", "bash", "sh" };
-                        bool fl = false;
+                        bool opened = false;
                         // Terminals are tried in order. Process.Start throws when a program cannot
                         // be started, which moves on to the next one, and the first successful
-                        // start ends the loop. fl stays false only if every start threw.
+                        // start ends the loop. opened stays false only if every start threw.
                         foreach (var term in terminals)
                         {
                             try
                             {
                                 Process.Start(term);
-                                fl = true;
+                                opened = true;
                             }
                             catch
                             {
@@ -298,7 +295,7 @@ namespace PelvoVo.Helpers.Menus
                             }
                             break;
                         }
-                        if (fl == false)
+                        if (opened == false)
                             Console.WriteLine("Не удалось открыть терминал. Установите один из поддерживаемых терминалов.");
                     }
                     else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
@@ -334,7 +331,7 @@ namespace PelvoVo.Helpers.Menus
                     MainMenu();
                     break;
             }
-            AdditioanlMenu();
+            AdditionalMenu();
         }
 
         private void InstallFromApkMenu()

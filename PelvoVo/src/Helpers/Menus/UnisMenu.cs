@@ -270,9 +270,9 @@ public class UnisMenu(
                 return;
             case "2":
                 var zipFilename = "ES.zip";
-                string es_source =
+                string esSource =
                     Config.GetValue<string>("Server:URL") + "/ellano/preinstall/UNIS/root/" + zipFilename;
-                string es_folderPath = System.IO.Path.Combine(_paths.TempPath, "ES");
+                string esFolderPath = System.IO.Path.Combine(_paths.TempPath, "ES");
                 // Any output other than "No such file or directory" counts as already installed. A
                 // null result falls through to a fresh install.
                 var packageExists = _adbService.Shell("ls /system/app/ES", false, false, true);
@@ -289,16 +289,16 @@ public class UnisMenu(
                     Directory.CreateDirectory(_paths.TempPath);
                 }
 
-                _apiClient.DownloadFileAsync(es_source,
+                _apiClient.DownloadFileAsync(esSource,
                     Path.Combine(_paths.TempPath, zipFilename)).GetAwaiter().GetResult();
-                // The archive unpacks to TempPath/ES, which is es_folderPath. Files left there by an
+                // The archive unpacks to TempPath/ES, which is esFolderPath. Files left there by an
                 // interrupted run are overwritten.
                 System.IO.Compression.ZipFile.ExtractToDirectory(Path.Combine(_paths.TempPath, zipFilename),
                     _paths.TempPath, true);
                 // Root and a remount must come before the move into /system/app.
                 _adbService.RootStatus();
                 _adbService.RemountStatus();
-                _adbService.Execute("push \"" + es_folderPath + "\" " + _paths.AndroidTempPath);
+                _adbService.Execute("push \"" + esFolderPath + "\" " + _paths.AndroidTempPath);
                 // The folder is pushed to the unit's temp path first, then moved into /system/app
                 // by the shell.
                 _adbService.Shell("mv " + _paths.AndroidTempPath + "/ES /system/app/");
@@ -309,7 +309,7 @@ public class UnisMenu(
                 _adbService.Shell("chmod 644 /system/app/ES/lib/arm/libmyaes.so");
                 _adbService.Shell("chmod 644 /system/app/ES/lib/x86/libmyaes.so");
                 // Removes the local copies, so the next run downloads and extracts again.
-                Directory.Delete(es_folderPath, true);
+                Directory.Delete(esFolderPath, true);
                 File.Delete(Path.Combine(_paths.TempPath, zipFilename));
                 ConsoleHelper.ContextWindow("Готово");
                 break;
