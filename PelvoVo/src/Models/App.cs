@@ -38,27 +38,27 @@ public class App
         var response = await _apiClient.SendRequestAsync<VersionInfoData>("/version_info", HttpMethod.Get);
         
         switch (response)
-            {
-                case VersionInfoData data:
-                    return data;
-                
-                case Dictionary<string, object>  errorDict:
-                    // An "error" key means the request failed on this side, so it is reported as a
-                    // connection problem. Otherwise the server's message is shown.
-                    if (errorDict.ContainsKey("error"))
-                    {
-                        Helper.HandleError("Проблема подключения к интернету");
-                    }
-                    else
-                    {
-                        ConsoleHelper.Error(errorDict.TryGetValue("message", out var message) ? message.ToString() : "Сервер недоступен", ConsoleColor.Red);
-                    }
-                    break;
-                
-                default:
+        {
+            case VersionInfoData data:
+                return data;
+            
+            case Dictionary<string, object>  errorDict:
+                // An "error" key means the request failed on this side, so it is reported as a
+                // connection problem. Otherwise the server's message is shown.
+                if (errorDict.ContainsKey("error"))
+                {
                     Helper.HandleError("Проблема подключения к интернету");
-                    break;
-            }
+                }
+                else
+                {
+                    ConsoleHelper.Error(errorDict.TryGetValue("message", out var message) ? message.ToString() : "Сервер недоступен", ConsoleColor.Red);
+                }
+                break;
+            
+            default:
+                Helper.HandleError("Проблема подключения к интернету");
+                break;
+        }
         return null;
 
     }

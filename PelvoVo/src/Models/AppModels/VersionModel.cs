@@ -6,12 +6,12 @@ namespace PelvoVo.Models.AppModels
         string LatestVersion,
         int LatestCode);
     
-/// <summary>
-/// One version shape covers both the application and its updater.
-/// </summary>
-public record VersionInfoData(
-    long Timestamp,
-    string Datetime,
-    VersionData Application,
-    VersionData Updater);
+    /// <summary>
+    /// One version shape covers both the application and its updater.
+    /// </summary>
+    public record VersionInfoData(
+        long Timestamp,
+        string Datetime,
+        VersionData Application,
+        VersionData Updater);
 }
