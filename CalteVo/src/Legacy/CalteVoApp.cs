@@ -88,15 +88,15 @@ public class CalteVoApp
         // User auth
         _appService.RestoreOldTokenData();
 
-        var userData = await _user.MakeUserAuth();
-        if (userData == null)
+        var auth = await _user.MakeUserAuth();
+        if (auth == null)
         {
             Helper.HandleError("Неизвестная ошибка: [main auth error]");
             return;
         }
 
-        _userData = userData.User;
-        var token = userData.Token;
+        _userData = auth.User;
+        var token = auth.Token;
         // Every model that calls the API gets the same token before any of them is used. A model
         // left out here would make its calls without it.
         _car.SetToken(token);
@@ -156,8 +156,8 @@ public class CalteVoApp
         _appService.SetAppVersion(appVersion);
 
         // User auth
-        var res = await _masterAccountService.MakeMasterAuth();
-        if (res == null)
+        var auth = await _masterAccountService.MakeMasterAuth();
+        if (auth == null)
         {
             Helper.HandleError("Неизвестная ошибка: [main auth error]");
             return;
@@ -165,13 +165,13 @@ public class CalteVoApp
 
         // The server's sign-in result alone is not enough. The account must also carry the master
         // flag.
-        if (res.User.Master != 1)
+        if (auth.User.Master != 1)
         {
             Helper.HandleError("У вас недостаточно прав для авторизации.");
             return;
         }
-        var token = res.Token;
-        _userData = res.User;
+        var token = auth.Token;
+        _userData = auth.User;
 
         // Only Payment gets the token here. The other models stay without one in this mode, and
         // the menu receives the token directly.
