@@ -123,8 +123,7 @@ public class AdbService
         if (result != null)
         {
             var lines = result.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
-            var linesCount = lines.Length;
-            if (linesCount == 1)
+            if (lines.Length == 1)
             {
                 return null;
             }
